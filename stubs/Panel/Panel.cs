@@ -38,11 +38,7 @@ public sealed class Panel
             JsonObject body = method == "POST" ? JsonNode.Parse(
                 new StreamReader(context.Request.InputStream).ReadToEnd())!.AsObject() : new JsonObject();
             if (path == "/jobs" && method == "GET")
-                (status, reply) = (200, new JsonArray(jobs.Select(job => (JsonNode)new JsonObject
-                {
-                    ["id"] = job["id"]!.GetValue<long>(), ["status"] = job["status"]!.GetValue<string>(),
-                    ["error"] = job["error"]?.GetValue<string>()
-                }).ToArray()));
+                (status, reply) = (200, new JsonArray(jobs.Select(job => job.DeepClone()).ToArray()));
             else if (path == "/jobs" && method == "POST")
             {
                 jobs.Add(new JsonObject
