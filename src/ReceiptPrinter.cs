@@ -2,6 +2,8 @@ namespace NorbeVik;
 
 using System.Drawing.Printing;
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -119,11 +121,9 @@ internal sealed class ReceiptPrintWorker : IDisposable
     /// Another user, or changed entropy, cannot read existing files.
     /// </summary>
     private static PrintOutbox Outbox(string token) => new(Path.Combine(ReceiptPrinterSettings.Folder,
-        "print-pending-" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
-        System.Text.Encoding.UTF8.GetBytes(token)))[..16] + ".dat"), data => System.Security.Cryptography
-        .ProtectedData.Protect(data, "ElnoviaPrint-v1"u8.ToArray(), System.Security.Cryptography.DataProtectionScope.CurrentUser),
-        data => System.Security.Cryptography.ProtectedData.Unprotect(data, "ElnoviaPrint-v1"u8.ToArray(),
-        System.Security.Cryptography.DataProtectionScope.CurrentUser));
+        "print-pending-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(token)))[..16] + ".dat"),
+        data => ProtectedData.Protect(data, "ElnoviaPrint-v1"u8.ToArray(), DataProtectionScope.CurrentUser),
+        data => ProtectedData.Unprotect(data, "ElnoviaPrint-v1"u8.ToArray(), DataProtectionScope.CurrentUser));
 
     public string Status { get; private set; }
 
